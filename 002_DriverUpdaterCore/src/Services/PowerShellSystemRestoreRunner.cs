@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.Versioning;
+using DriverUpdater.Core.Models;
 
 namespace DriverUpdater.Core.Services;
 

@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using DriverUpdater.App.Models;
 using DriverUpdater.Core.Models;
 using DriverUpdater.Core.Services;

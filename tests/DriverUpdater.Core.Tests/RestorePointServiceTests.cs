@@ -28,11 +28,13 @@ public class RestorePointServiceTests
     public async Task FindLatestDriverChangePoint_FindsThePointDriverServiceMade()
     {
         var log = new List<string>();
-        var service = new DriverService(new FakeSearcher([]), new FakeInstaller(log, new DriverInstallResult()), new FakeRestorePoints(log));
+        var restorePoints = new FakeRestorePoints(log);
+        var service = new DriverService(new FakeSearcher([]), new FakeInstaller(log, new DriverInstallResult()), restorePoints);
         await service.InstallUpdateAsync(new DriverUpdateInfo { Title = "Intel Wi-Fi", UpdateId = "id-1" });
-        var made = new RestorePointInfo { SequenceNumber = 1, Description = log[0]["restore point ".Length..] };
 
-        Assert.Same(made, RestorePointService.FindLatestDriverChangePoint([made]));
+        // The window lists the points and picks one, as here.
+        var points = await restorePoints.GetRestorePointsAsync();
+        Assert.Same(points.Single(), RestorePointService.FindLatestDriverChangePoint(points));
     }
 
     [Fact]

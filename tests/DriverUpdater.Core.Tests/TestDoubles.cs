@@ -4,7 +4,8 @@ using DriverUpdater.Core.Services;
 namespace DriverUpdater.Core.Tests;
 
 /// <summary>
-/// Test doubles for the Windows-only layers; each records its calls in a shared log.
+/// Test doubles for the Windows-only layers; the installer and restore points record their calls
+/// in a shared log, so their order can be checked.
 /// </summary>
 internal sealed class FakeSearcher(IReadOnlyList<DriverUpdateInfo> updates) : IWindowsUpdateDriverSearcher
 {
@@ -23,6 +24,8 @@ internal sealed class FakeInstaller(List<string> log, DriverInstallResult result
 
 internal sealed class FakeRestorePoints(List<string> log, Exception? failure = null) : IRestorePointService
 {
+    private readonly List<RestorePointInfo> _made = [];
+
     public Task<RestorePointInfo> CreateRestorePointAsync(string description, CancellationToken cancellationToken = default)
     {
         log.Add("restore point " + description);
@@ -31,11 +34,13 @@ internal sealed class FakeRestorePoints(List<string> log, Exception? failure = n
             throw failure;
         }
 
-        return Task.FromResult(new RestorePointInfo { SequenceNumber = 42, Description = description });
+        var point = new RestorePointInfo { SequenceNumber = 42, Description = description };
+        _made.Add(point);
+        return Task.FromResult(point);
     }
 
     public Task<IReadOnlyList<RestorePointInfo>> GetRestorePointsAsync(CancellationToken cancellationToken = default)
-        => throw new NotSupportedException();
+        => Task.FromResult<IReadOnlyList<RestorePointInfo>>(_made);
 
     public Task RestoreToPointAsync(int sequenceNumber, CancellationToken cancellationToken = default)
         => throw new NotSupportedException();

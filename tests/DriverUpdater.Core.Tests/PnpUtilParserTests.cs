@@ -48,6 +48,26 @@ public class PnpUtilParserTests
     }
 
     [Fact]
+    public void ParseEnumDrivers_ExtensionDriverLineBeforeVersionKeepsVersionDateAndSigner()
+    {
+        var output = string.Join("\n",
+            "Published Name:     oem40.inf",
+            "Original Name:      audioext.inf",
+            "Provider Name:      Realtek",
+            "Class Name:         Extensions",
+            "Class GUID:         {e2f84ce7-8efa-411c-aa69-97454ca4cb57}",
+            "Extension ID:       {c1a2b3d4-0000-4000-8000-000000000001}",
+            "Driver Version:     03/15/2021 6.0.9100.1",
+            "Signer Name:        Microsoft Windows Hardware Compatibility Publisher");
+
+        var driver = Assert.Single(PnpUtilParser.ParseEnumDrivers(output));
+
+        Assert.Equal("6.0.9100.1", driver.Version);
+        Assert.Equal(new DateTime(2021, 3, 15), driver.InstalledOn);
+        Assert.Equal("Microsoft Windows Hardware Compatibility Publisher", driver.SignerName);
+    }
+
+    [Fact]
     public void ParseEnumDrivers_BlankOutputGivesEmptyList()
     {
         Assert.Empty(PnpUtilParser.ParseEnumDrivers(" \r\n"));

@@ -201,6 +201,10 @@ public sealed class DriverService : IDriverService
 ///   <item><description>6 — Signer Name</description></item>
 /// </list>
 /// <para>
+/// Yettidan ortiq qiymatli blokda (masalan, kengaytma drayverning Extension ID qatori) ortiqcha
+/// qatorlar versiyadan oldin keladi; versiya va imzolovchi shuncha o'ringa siljiydi.
+/// </para>
+/// <para>
 /// Birinchi qiymati oemNN.inf ko'rinishida bo'lmagan bloklar (masalan, sarlavha) o'tkazib yuboriladi.
 /// </para>
 /// </summary>
@@ -269,12 +273,15 @@ public static class PnpUtilParser
         // 1-qiymat — published name oemNN.inf ko'rinishida bo'ladi; raqam cheklanmaydi.
         if (values.Count < 6 || !PublishedInfPattern.IsMatch(values[0]))
         {
-            // At least six values are needed, because the version is read from index 5. Blocks
-            // whose first value is not an oemNN.inf name are skipped, such as a header block.
+            // At least six values are needed, because the version is read from index 5 or later.
+            // Blocks whose first value is not an oemNN.inf name are skipped, such as a header block.
             return; // header yoki kutilmagan blok
         }
 
-        var (installedOn, version) = ParseDriverVersion(values[5]);
+        // Lines beyond the seven (such as an extension driver's Extension ID) come before the
+        // version line, so they move the version and the signer down by as many places.
+        var shift = Math.Max(0, values.Count - 7);
+        var (installedOn, version) = ParseDriverVersion(values[5 + shift]);
 
         result.Add(new DriverInfo
         {
@@ -285,7 +292,7 @@ public static class PnpUtilParser
             ClassGuid = ValueAt(values, 4),
             Version = version,
             InstalledOn = installedOn,
-            SignerName = ValueAt(values, 6),
+            SignerName = ValueAt(values, 6 + shift),
         });
     }
 

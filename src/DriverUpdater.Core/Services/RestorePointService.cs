@@ -178,7 +178,7 @@ public sealed class RestorePointService : IRestorePointService
 
             // Any code other than zero throws, and the code is mapped to a message. The
             // InvalidOperationException handler below rethrows it unchanged.
-            if (returnValue != Reserved_Success)
+            if (returnValue != CreateRestorePointSuccess)
             {
                 throw new InvalidOperationException(DescribeFailure(returnValue));
             }
@@ -338,7 +338,7 @@ public sealed class RestorePointService : IRestorePointService
     }
 
     /// <summary>CreateRestorePoint muvaffaqiyat kodi.</summary>
-    private const uint Reserved_Success = 0;
+    private const uint CreateRestorePointSuccess = 0;
 
     /// <summary>
     /// HKLM registry'dagi tiklash nuqtasi yaratish chastotasini 0 ga o'rnatishga urinadi.

@@ -74,8 +74,8 @@ public sealed class DriverService : IDriverService
 
         progress?.Report(new InstallProgress(InstallStage.Preparing, "O'rnatishga tayyorlanmoqda..."));
 
-        // 1-QADAM — TIZIM TIKLASH NUQTASI, o'rnatishdan AVVAL. Rejadagi shartning asosiy nuqtasi:
-        // tiklash nuqtasi yaratilmasa, hech qanday o'zgarish bajarilMAYDI (o'rnatish umuman boshlanmaydi).
+        // 1-QADAM — TIZIM TIKLASH NUQTASI, o'rnatishdan AVVAL: tiklash nuqtasi yaratilmasa, hech
+        // qanday o'zgarish bajarilMAYDI (o'rnatish umuman boshlanmaydi).
         progress?.Report(new InstallProgress(InstallStage.CreatingRestorePoint, "Tizim tiklash nuqtasi yaratilmoqda..."));
 
         RestorePointInfo restorePoint;

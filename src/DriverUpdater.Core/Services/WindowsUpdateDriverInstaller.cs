@@ -140,7 +140,7 @@ public sealed class WindowsUpdateDriverInstaller : IWindowsUpdateDriverInstaller
         dynamic searchResult = searcher.Search(SearchCriteria);
         dynamic updates = searchResult.Updates;
 
-        int count = (int)updates.Count;
+        int count = updates.Count;
         for (int i = 0; i < count; i++)
         {
             cancellationToken.ThrowIfCancellationRequested();
